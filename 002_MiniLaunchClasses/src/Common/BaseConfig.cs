@@ -1,5 +1,4 @@
 using System.Windows.Forms;
-using MiniLaunch.Classes.Utils;
 
 namespace MiniLaunch.Classes.Common
 {
@@ -22,6 +21,7 @@ namespace MiniLaunch.Classes.Common
             p7k7k = 3,
             p4399 = 4,
             p360 = 5,
+            Base = 6,
         }
 
     }

@@ -1,5 +1,3 @@
-using MiniLaunch.Classes.Utils;
-
 namespace MiniLaunch.Classes.Common
 {
     public static class GameWinMsg

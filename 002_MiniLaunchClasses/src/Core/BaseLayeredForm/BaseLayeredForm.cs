@@ -220,14 +220,16 @@ namespace MiniLaunch.Classes.Core.BaseLayeredForm
                 {
                     // Example: focus is on element 0, and element 2 overlaps it at the pointer and
                     // is found first. Element 0 gets OnMouseLeave, then element 2 gets
-                    // OnMouseEnter. If the same element is found again, OnMouseEnter fires on
-                    // every call.
+                    // OnMouseEnter. If the same element is found again, nothing fires.
                     if (_onMouseFocusObject != null && _onMouseFocusObject != obj)
                     {
                         _onMouseFocusObject.OnMouseLeave(e);
                         _onMouseFocusObject = null;   
                     }
-                    obj.OnMouseEnter(e);
+                    if (_onMouseFocusObject == null)
+                    {
+                        obj.OnMouseEnter(e);
+                    }
                     _onMouseFocusObject = obj;
                     return;
                 }

@@ -97,11 +97,10 @@ namespace MiniLaunch.Classes.Core.BaseLayeredForm
         public virtual Point Position
         {
             get { return _position; }
-            // Setting Position or Size does not mark the destination points for refresh; they are
-            // recomputed only after a change to anchor, scale, angle or rect proportion.
             set
             {
                 _position = value;
+                _bNeedRefreshDestinationPoints = true;
             }
         }
         /// <summary>
@@ -113,6 +112,7 @@ namespace MiniLaunch.Classes.Core.BaseLayeredForm
             set
             {
                 _size = value;
+                _bNeedRefreshDestinationPoints = true;
             }
         }
         /// <summary>

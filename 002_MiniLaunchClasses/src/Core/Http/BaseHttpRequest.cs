@@ -130,13 +130,13 @@ namespace MiniLaunch.Classes.Core.Http
 					{
 						strPostData += "&";
 					}
-					strPostData += kv.Key + "=" + kv.Value;
+					strPostData += System.Web.HttpUtility.UrlEncode(kv.Key, Encoding.UTF8) + "="
+						+ System.Web.HttpUtility.UrlEncode(kv.Value, Encoding.UTF8);
 				}
-				strPostData = System.Web.HttpUtility.UrlEncode(strPostData, Encoding.UTF8);
 			}
 
 			// GET request
-			if (sendType == HttpReqType.GET)
+			if (sendType == HttpReqType.Get)
 			{
 				string getUrl = url;
 				if (strPostData != null)

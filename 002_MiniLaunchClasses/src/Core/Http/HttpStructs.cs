@@ -1,6 +1,5 @@
 using System;
 using System.Net;
-using MiniLaunch.Classes.Utils;
 
 namespace MiniLaunch.Classes.Core.Http
 {

@@ -1,4 +1,4 @@
-using ICSharpCode.SharpZipLib.Checksums;
+using ICSharpCode.SharpZipLib.Checksum;
 using ICSharpCode.SharpZipLib.Zip;
 using System;
 using System.IO;
@@ -206,21 +206,21 @@ namespace MiniLaunch.Classes.Core.ZipHelper
                     zipStream.Password = password;
                 }
                 string rootPath = Path.GetFullPath(zipedFolder);
-                if (!rootPath.EndsWith("\\"))
-                    rootPath += "\\";
+                if (!rootPath.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                    rootPath += Path.DirectorySeparatorChar;
                 while ((ent = zipStream.GetNextEntry()) != null)
                 {
 
                     if (!string.IsNullOrEmpty(ent.Name))
                     {
                         fileName = Path.Combine(zipedFolder, ent.Name);
-                        fileName = fileName.Replace('/', '\\');
+                        fileName = fileName.Replace('/', Path.DirectorySeparatorChar);
 
                         string fullPath = Path.GetFullPath(fileName);
                         if (!fullPath.StartsWith(rootPath, StringComparison.OrdinalIgnoreCase))
                             continue;
 
-                        if (fileName.EndsWith("\\"))
+                        if (fileName.EndsWith(Path.DirectorySeparatorChar.ToString()))
                         {
                             Directory.CreateDirectory(fileName);
                             continue;

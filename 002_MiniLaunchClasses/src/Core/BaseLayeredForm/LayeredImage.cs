@@ -1,0 +1,45 @@
+/*
+ * Draws an image, or the part of it that RectProportion selects, onto the parallelogram that
+ * LayeredObject computes from position, anchor, scale and angle. Opacity and Color become a colour
+ * matrix that scales each channel.
+ */
+using System.Drawing;
+using System.Drawing.Imaging;
+
+namespace MiniLaunch.Classes.Core.BaseLayeredForm
+{
+    public class LayeredImage : LayeredObject
+    {
+        private readonly Image _image;
+        /// <summary>
+        /// 透明度和颜色,为空时按原图绘制
+        /// </summary>
+        private ImageAttributes _imageAttributes;
+
+        public LayeredImage(Image image)
+        {
+            _image = image;
+            _size = image.Size;
+        }
+
+        protected override void OnDraw(Graphics graphics)
+        {
+            graphics.DrawImage(_image, _destinationPoints, _rectangle, GraphicsUnit.Pixel, _imageAttributes);
+        }
+
+        protected override void OnRefreshOpacityAndColor()
+        {
+            ColorMatrix colorMatrix = new ColorMatrix();
+            colorMatrix.Matrix00 = _color.R / 255f;
+            colorMatrix.Matrix11 = _color.G / 255f;
+            colorMatrix.Matrix22 = _color.B / 255f;
+            colorMatrix.Matrix33 = _opacity / 255f;
+
+            if (_imageAttributes == null)
+            {
+                _imageAttributes = new ImageAttributes();
+            }
+            _imageAttributes.SetColorMatrix(colorMatrix);
+        }
+    }
+}
