@@ -17,6 +17,7 @@ namespace Launch_bradarex.Classes.GameLaunch
         #region 重写函数
         public override void OnStartLaunch()
         {
+            CheckApplicationProcess();
             _loginForm = new ContentForm();
             _loginForm.Show();
         }
