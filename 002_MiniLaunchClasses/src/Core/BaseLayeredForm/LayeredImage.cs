@@ -24,6 +24,11 @@ namespace MiniLaunch.Classes.Core.BaseLayeredForm
 
         protected override void OnDraw(Graphics graphics)
         {
+            // An empty part, as of a progress bar at 0, draws nothing.
+            if (_rectangle.Width <= 0 || _rectangle.Height <= 0)
+            {
+                return;
+            }
             graphics.DrawImage(_image, _destinationPoints, _rectangle, GraphicsUnit.Pixel, _imageAttributes);
         }
 
