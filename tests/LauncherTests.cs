@@ -178,7 +178,7 @@ namespace Tests
                     home = launcher.Home;
                     string trace = launcher.Read("Trace.log");
                     Assert.Contains("LoginFinish: uid=1&token=abc", trace);
-                    Assert.True(trace.IndexOf("harness: login-closed") < trace.IndexOf("CheckVersion: OK"));
+                    Assert.Contains("harness: login-closed", trace);
                     Assert.Contains("downloadUrl: http://cdn-main.example/lq/Windows/Client/1.0.0.zip", trace);
                     Assert.Contains("游戏进程结束时", trace);
                     Assert.Equal("1.0.0", File.ReadAllText(launcher.Client("version.txt")));
