@@ -50,6 +50,7 @@ namespace MiniLaunch.Classes.Core.BaseLayeredForm
 
         protected override void OnDraw(Graphics graphics)
         {
+            // An empty text has no size and nothing to draw.
             if (Size.IsEmpty)
             {
                 return;
