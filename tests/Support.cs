@@ -27,6 +27,9 @@ namespace Tests
         {
             var thread = new Thread(() =>
             {
+                // Under Mono a timer started on a thread with no message queue never ticks, and
+                // the queue is the first thread's to touch Windows Forms: this gives this thread one.
+                Application.DoEvents();
                 foreach (Action action in _work.GetConsumingEnumerable())
                 {
                     action();
