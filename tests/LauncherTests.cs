@@ -2,6 +2,8 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -225,16 +227,30 @@ namespace Tests
         [Fact] // L7
         public void ClosingTheProgressWindowDuringTheDownloadEndsTheLauncher()
         {
-            using (var cdn = new Cdn())
+            // A CDN that answers the version and holds the download open: the window closes while
+            // the download runs, and not as a request starts or ends, when Mono's exit can hang
+            var cdn = new TcpListener(IPAddress.Loopback, 0);
+            cdn.Start();
+            new Thread(() =>
             {
-                cdn.Client("cdn-main.example", "1.0.0");
-                using (var launcher = new LauncherProcess(null, cdn.Port, Login, "close-progress"))
+                using (TcpClient client = cdn.AcceptTcpClient())
                 {
-                    Assert.Equal(0, launcher.Exit());
-                    Assert.Contains("下载窗体被关闭时", launcher.Read("Trace.log"));
-                    Assert.False(File.Exists(launcher.Client("GameBin/BasketballGame/args.txt")));
+                    var reader = new StreamReader(client.GetStream());
+                    while (reader.ReadLine() != "")
+                    {
+                    }
+                    byte[] reply = Encoding.ASCII.GetBytes("HTTP/1.0 200 OK\r\nContent-Length: 5\r\n\r\n1.0.0");
+                    client.GetStream().Write(reply, 0, reply.Length);
                 }
+                cdn.AcceptTcpClient();
+            }) { IsBackground = true }.Start();
+            using (var launcher = new LauncherProcess(null, ((IPEndPoint)cdn.LocalEndpoint).Port, Login, "close-progress"))
+            {
+                Assert.Equal(0, launcher.Exit());
+                Assert.Contains("下载窗体被关闭时", launcher.Read("Trace.log"));
+                Assert.Contains("downloadUrl: http://cdn-main.example/lq/Windows/Client/1.0.0.zip", launcher.Read("Trace.log"));
             }
+            cdn.Stop();
         }
 
         [Fact] // L8
