@@ -27,8 +27,8 @@ namespace Tests
         {
             var thread = new Thread(() =>
             {
-                // Under Mono a timer started on a thread with no message queue never ticks, and
-                // the queue is the first thread's to touch Windows Forms: this gives this thread one.
+                // Under Mono a timer started on a thread with no message queue never ticks, and only
+                // the first thread to use Windows Forms gets one by itself: DoEvents gives this one.
                 Application.DoEvents();
                 foreach (Action action in _work.GetConsumingEnumerable())
                 {
