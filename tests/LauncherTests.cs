@@ -2,8 +2,6 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -170,47 +168,47 @@ namespace Tests
         [Fact] // L4, L5, L8, L9
         public void LoginDownloadsTheClientStartsTheGameAndEndsWithIt()
         {
-            using (var cdn = new Cdn())
+            // The zip is cut after half and resumed with 206
+            byte[] zip = RawCdn.Zip();
+            int half = zip.Length / 2;
+            int port = RawCdn.Serve(RawCdn.Version("1.0.0"), RawCdn.Reply("200 OK", zip, half),
+                RawCdn.Reply("206 Partial Content", zip.Skip(half).ToArray()), RawCdn.Version("1.0.0"));
+            string home;
+            using (var launcher = new LauncherProcess(null, port, Login, "login-closed"))
             {
-                cdn.Client("cdn-main.example", "1.0.0");
-                string home;
-                using (var launcher = new LauncherProcess(null, cdn.Port, Login, "login-closed"))
-                {
-                    Assert.Equal(0, launcher.Exit());
-                    home = launcher.Home;
-                    string trace = launcher.Read("Trace.log");
-                    Assert.Contains("LoginFinish: uid=1&token=abc", trace);
-                    Assert.Contains("harness: login-closed", trace);
-                    Assert.Contains("downloadUrl: http://cdn-main.example/lq/Windows/Client/1.0.0.zip", trace);
-                    Assert.Contains("游戏进程结束时", trace);
-                    Assert.Equal("1.0.0", File.ReadAllText(launcher.Client("version.txt")));
-                    string arguments = File.ReadAllText(launcher.Client("GameBin/BasketballGame/args.txt"));
-                    Assert.Matches(new Regex("^PlATFORMTYPE=Base,HWND=[1-9][0-9]*,PROCPARA=" + launcher.Process.Id + ",INSHELL=1,uid=1&token=abc -popupwindow$"), arguments);
-                    Assert.EndsWith("name=街篮高手 dir=in action=allow program=" + home + "\\CYTELOR\\GameBin\\BasketballGame\\basketball.exe enable=yes\n", launcher.Read("netsh.log"));
-                }
+                Assert.Equal(0, launcher.Exit());
+                home = launcher.Home;
+                string trace = launcher.Read("Trace.log");
+                Assert.Contains("LoginFinish: uid=1&token=abc", trace);
+                Assert.Contains("harness: login-closed", trace);
+                Assert.Contains("downloadUrl: http://cdn-main.example/lq/Windows/Client/1.0.0.zip", trace);
+                Assert.Contains("游戏进程结束时", trace);
+                Assert.Equal("1.0.0", File.ReadAllText(launcher.Client("version.txt")));
+                string arguments = File.ReadAllText(launcher.Client("GameBin/BasketballGame/args.txt"));
+                Assert.Matches(new Regex("^PlATFORMTYPE=Base,HWND=[1-9][0-9]*,PROCPARA=" + launcher.Process.Id + ",INSHELL=1,uid=1&token=abc -popupwindow$"), arguments);
+                Assert.EndsWith("name=街篮高手 dir=in action=allow program=" + home + "\\CYTELOR\\GameBin\\BasketballGame\\basketball.exe enable=yes\n", launcher.Read("netsh.log"));
+            }
 
-                File.Delete(Path.Combine(home, "CYTELOR/GameBin/BasketballGame/args.txt"));
-                using (var again = new LauncherProcess(home, cdn.Port, Login))
-                {
-                    Assert.Equal(0, again.Exit());
-                    Assert.DoesNotContain("downloadUrl", again.Read("Trace.log"));
-                    Assert.True(File.Exists(again.Client("GameBin/BasketballGame/args.txt")));
-                }
+            File.Delete(Path.Combine(home, "CYTELOR/GameBin/BasketballGame/args.txt"));
+            using (var again = new LauncherProcess(home, port, Login))
+            {
+                Assert.Equal(0, again.Exit());
+                Assert.DoesNotContain("downloadUrl", again.Read("Trace.log"));
+                Assert.True(File.Exists(again.Client("GameBin/BasketballGame/args.txt")));
             }
         }
 
         [Fact] // L6
         public void FailingCdnSwitchesToTheOtherAndThenAsksToRetry()
         {
-            using (var cdn = new Cdn())
+            // The main CDN resets the version's connection after its head
+            byte[] zip = RawCdn.Zip();
+            int port = RawCdn.Serve(RawCdn.Version("2.0.0", true), RawCdn.Version("2.0.0"), RawCdn.Reply("200 OK", zip));
+            using (var launcher = new LauncherProcess(null, port, Login))
             {
-                cdn.Client("cdn-backup.example", "2.0.0");
-                using (var launcher = new LauncherProcess(null, cdn.Port, Login))
-                {
-                    Assert.Equal(0, launcher.Exit());
-                    Assert.Contains("downloadUrl: http://cdn-backup.example/lq/Windows/Client/2.0.0.zip", launcher.Read("Trace.log"));
-                    Assert.True(File.Exists(launcher.Client("GameBin/BasketballGame/args.txt")));
-                }
+                Assert.Equal(0, launcher.Exit());
+                Assert.Contains("downloadUrl: http://cdn-backup.example/lq/Windows/Client/2.0.0.zip", launcher.Read("Trace.log"));
+                Assert.True(File.Exists(launcher.Client("GameBin/BasketballGame/args.txt")));
             }
 
             using (var cdn = new Cdn())
@@ -227,30 +225,15 @@ namespace Tests
         [Fact] // L7
         public void ClosingTheProgressWindowDuringTheDownloadEndsTheLauncher()
         {
-            // A CDN that answers the version and holds the download open: the window closes while
-            // the download runs, and not as a request starts or ends, when Mono's exit can hang
-            var cdn = new TcpListener(IPAddress.Loopback, 0);
-            cdn.Start();
-            new Thread(() =>
-            {
-                using (TcpClient client = cdn.AcceptTcpClient())
-                {
-                    var reader = new StreamReader(client.GetStream());
-                    while (reader.ReadLine() != "")
-                    {
-                    }
-                    byte[] reply = Encoding.ASCII.GetBytes("HTTP/1.0 200 OK\r\nContent-Length: 5\r\n\r\n1.0.0");
-                    client.GetStream().Write(reply, 0, reply.Length);
-                }
-                cdn.AcceptTcpClient();
-            }) { IsBackground = true }.Start();
-            using (var launcher = new LauncherProcess(null, ((IPEndPoint)cdn.LocalEndpoint).Port, Login, "close-progress"))
+            // After the main CDN fails, the other answers the version and holds the download open:
+            // the window closes while it runs, and not as a request starts or ends, when Mono's exit can hang
+            int port = RawCdn.Serve(RawCdn.Reply("404 Not Found", new byte[0]), RawCdn.Version("1.0.0"), socket => Thread.Sleep(Timeout.Infinite));
+            using (var launcher = new LauncherProcess(null, port, Login, "close-progress"))
             {
                 Assert.Equal(0, launcher.Exit());
                 Assert.Contains("下载窗体被关闭时", launcher.Read("Trace.log"));
-                Assert.Contains("downloadUrl: http://cdn-main.example/lq/Windows/Client/1.0.0.zip", launcher.Read("Trace.log"));
+                Assert.Contains("downloadUrl: http://cdn-backup.example/lq/Windows/Client/1.0.0.zip", launcher.Read("Trace.log"));
             }
-            cdn.Stop();
         }
 
         [Fact] // L8

@@ -87,15 +87,20 @@ namespace Tests
                 AssertPixel(Color.Transparent, bitmap, 20, 10);
             }
 
-            // Scaled to twice its width and cut to its left half, as the progress bar is.
-            var bar = new LayeredImage(Ui.Solid(10, 4, Color.Blue));
+            // Scaled to twice its width and cut to its blue left half, as the progress bar is.
+            Bitmap blueAndLime = Ui.Solid(10, 4, Color.Blue);
+            using (Graphics g = Graphics.FromImage(blueAndLime))
+            {
+                g.FillRectangle(Brushes.Lime, 5, 0, 5, 4);
+            }
+            var bar = new LayeredImage(blueAndLime);
             bar.AnchorPoint = new PointF(0, 0.5f);
             bar.Position = new Point(5, 20);
             bar.Scale = new PointF(2, 1);
             bar.RectProportion = new RectangleF(0, 0, 0.5f, 1);
             using (Bitmap bitmap = Draw(40, 40, bar))
             {
-                AssertPixel(Color.Blue, bitmap, 14, 20);
+                AssertPixel(Color.Blue, bitmap, 12, 20);
                 AssertPixel(Color.Transparent, bitmap, 16, 20);
             }
 

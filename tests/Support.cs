@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.ExceptionServices;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using MiniLaunch.Classes.Core.ZipHelper;
@@ -158,6 +159,59 @@ namespace Tests
         public void Dispose()
         {
             _process.Kill();
+        }
+    }
+
+    /// <summary>
+    /// A CDN of the test's own, reached as the proxy: the n-th connection it takes gets the n-th reply
+    /// </summary>
+    public static class RawCdn
+    {
+        public static int Serve(params Action<Socket>[] replies)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            new Thread(() =>
+            {
+                foreach (Action<Socket> reply in replies)
+                {
+                    Socket socket = listener.AcceptSocket();
+                    var reader = new StreamReader(new NetworkStream(socket));
+                    while (reader.ReadLine() != "")
+                    {
+                    }
+                    reply(socket);
+                }
+            }) { IsBackground = true }.Start();
+            return ((IPEndPoint)listener.LocalEndpoint).Port;
+        }
+
+        /// <summary>
+        /// The head and the first bytes of the body that sent gives (all by default), then the
+        /// connection closes, or is reset
+        /// </summary>
+        public static Action<Socket> Reply(string status, byte[] body, int sent = -1, bool reset = false)
+        {
+            return socket =>
+            {
+                byte[] head = Encoding.ASCII.GetBytes("HTTP/1.0 " + status + "\r\nContent-Length: " + body.Length + "\r\n\r\n");
+                socket.Send(head.Concat(body.Take(sent < 0 ? body.Length : sent)).ToArray());
+                Thread.Sleep(500);
+                socket.LingerState = new LingerOption(reset, 0);
+                socket.Close();
+            };
+        }
+
+        public static Action<Socket> Version(string version, bool reset = false)
+        {
+            return Reply("200 OK", Encoding.ASCII.GetBytes(version), reset ? 0 : -1, reset);
+        }
+
+        public static byte[] Zip()
+        {
+            string zip = Path.Combine(Files.NewFolder(), "client.zip");
+            Files.GameZip(zip);
+            return File.ReadAllBytes(zip);
         }
     }
 

@@ -160,7 +160,7 @@ namespace MiniLaunch.Classes.GameClientDownload
                 (httpReq) => //done
                 {
                     Trace.WriteLine("StartDownload done: " + httpReq.Code + "\nResult: " + httpReq.Result);
-                    if (httpReq.Code != HttpStatusCode.OK)
+                    if (!httpReq.IsDone)
                     {
                         _downloadCode = DownloadCode.DownloadFailed;
                         OnFailed("下载失败");
@@ -240,7 +240,6 @@ namespace MiniLaunch.Classes.GameClientDownload
 
         private void OnFailed(string msg)
         {
-            _isDownloading = false;
             Trace.WriteLine("OnFailed: " + _downloadCode + "\n  msg: " + msg);
             if (!Utility.IsSwitchDownloadUrl())
             {

@@ -4,6 +4,7 @@
  * matrix that scales each channel.
  */
 using System.Drawing;
+using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 
 namespace MiniLaunch.Classes.Core.BaseLayeredForm
@@ -29,7 +30,16 @@ namespace MiniLaunch.Classes.Core.BaseLayeredForm
             {
                 return;
             }
-            graphics.DrawImage(_image, _destinationPoints, _rectangle, GraphicsUnit.Pixel, _imageAttributes);
+            // The part's rectangle is transformed onto the destination points and only the part is
+            // drawn: Mono's GDI+ ignores the source rectangle of the overload that takes the points.
+            Rectangle part = Rectangle.Ceiling(_rectangle);
+            GraphicsState state = graphics.Save();
+            using (var matrix = new Matrix(part, _destinationPoints))
+            {
+                graphics.MultiplyTransform(matrix);
+                graphics.DrawImage(_image, part, _rectangle.X, _rectangle.Y, _rectangle.Width, _rectangle.Height, GraphicsUnit.Pixel, _imageAttributes);
+            }
+            graphics.Restore(state);
         }
 
         protected override void OnRefreshOpacityAndColor()

@@ -73,7 +73,11 @@ namespace MiniLaunch.Classes.Core.Http
 			_result = null;
 			try
 			{
-				SendRequest_Override(_reqType, _url, _sendDatas, out _code, out _result);
+				HttpStatusCode code;
+				string result;
+				SendRequest_Override(_reqType, _url, _sendDatas, out code, out result);
+				_code = code;
+				_result = result;
 				_isDone = true;
 			}
 			catch (WebException e)
