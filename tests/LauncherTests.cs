@@ -226,7 +226,8 @@ namespace Tests
         public void ClosingTheProgressWindowDuringTheDownloadEndsTheLauncher()
         {
             // After the main CDN fails, the other answers the version and holds the download open:
-            // the window closes while it runs, and not as a request starts or ends, when Mono's exit can hang
+            // the window closes while it runs, and not as a request starts or ends, when Mono's
+            // exit can hang
             int port = RawCdn.Serve(RawCdn.Reply("404 Not Found", new byte[0]), RawCdn.Version("1.0.0"), socket => Thread.Sleep(Timeout.Infinite));
             using (var launcher = new LauncherProcess(null, port, Login, "close-progress"))
             {
