@@ -201,9 +201,9 @@ namespace Tests
         [Fact] // L6
         public void FailingCdnSwitchesToTheOtherAndThenAsksToRetry()
         {
-            // The main CDN resets the version's connection after its head
+            // The main CDN resets the zip's connection after half of it
             byte[] zip = RawCdn.Zip();
-            int port = RawCdn.Serve(RawCdn.Version("2.0.0", true), RawCdn.Version("2.0.0"), RawCdn.Reply("200 OK", zip));
+            int port = RawCdn.Serve(RawCdn.Version("2.0.0"), RawCdn.Reply("200 OK", zip, zip.Length / 2, true), RawCdn.Version("2.0.0"), RawCdn.Reply("200 OK", zip));
             using (var launcher = new LauncherProcess(null, port, Login))
             {
                 Assert.Equal(0, launcher.Exit());

@@ -335,16 +335,17 @@ namespace Tests
         }
 
         [Fact]
-        public void NotFoundEndsTheRequestUndoneWithAProtocolError()
+        public void NotFoundEndsTheDownloadWithAProtocolError()
         {
             Serve(Reply(HttpStatusCode.NotFound, new byte[0]));
             Ui.Run(() =>
             {
-                CommonHttpRequest done = null;
-                HttpRequestManager.GetInstance().SendCommonHttpRequest(HttpReqType.Get, _url + "missing", null, request => done = request);
+                DownloadHttpRequest done = null;
+                HttpRequestManager.GetInstance().SendDownloadHttpRequest(HttpReqType.Get, _url + "missing", null, Path.Combine(Files.NewFolder(), "data.temp"), request => done = request);
                 Ui.PumpUntil(() => done != null);
 
-                Assert.False(done.IsDone);
+                // Done, so its progress stops
+                Assert.True(done.IsDone);
                 Assert.NotEqual(HttpStatusCode.OK, done.Code);
                 Assert.Equal(WebExceptionStatus.ProtocolError, done.WebExceptionStatus);
             });
@@ -365,7 +366,7 @@ namespace Tests
                     request => done = request, (request, value) => progress.Add(value));
                 Ui.PumpUntil(() => done != null);
 
-                Assert.True(done.IsDone);
+                Assert.Equal(HttpStatusCode.PartialContent, done.Code);
                 Assert.Equal(data.Length, done.FileSize);
                 Assert.Equal(1f, progress.Last());
             });
@@ -418,7 +419,7 @@ namespace Tests
             string evilZip = Path.Combine(root, "evil.zip");
             using (var zipStream = new ZipOutputStream(File.Create(evilZip)))
             {
-                foreach (string name in new[] { "../outside.txt", "inside.txt" })
+                foreach (string name in new[] { "../outside.txt", "Data/inside.txt" })
                 {
                     zipStream.PutNextEntry(new ZipEntry(name));
                     byte[] bytes = Encoding.UTF8.GetBytes(name);
@@ -427,7 +428,7 @@ namespace Tests
             }
             string target = Path.Combine(root, "target");
             Assert.True(ZipHelper.UnZip(evilZip, target));
-            Assert.True(File.Exists(Path.Combine(target, "inside.txt")));
+            Assert.True(File.Exists(Path.Combine(target, "Data", "inside.txt")));
             Assert.False(File.Exists(Path.Combine(root, "outside.txt")));
         }
     }
@@ -472,8 +473,8 @@ namespace Tests
         [Fact]
         public void ParameterToDictionaryKeepsPairsAndSkipsTheRest()
         {
-            Dictionary<string, string> parameters = Utility.ParameterToDictionary("uid=1& token = abc&flag&");
-            Assert.Equal(new Dictionary<string, string> { { "uid", "1" }, { "token", "abc" } }, parameters);
+            Dictionary<string, string> parameters = Utility.ParameterToDictionary("uid=1& token = abc&flag&sig=ab==");
+            Assert.Equal(new Dictionary<string, string> { { "uid", "1" }, { "token", "abc" }, { "sig", "ab==" } }, parameters);
             Assert.Empty(Utility.ParameterToDictionary(null));
         }
     }

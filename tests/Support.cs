@@ -202,9 +202,9 @@ namespace Tests
             };
         }
 
-        public static Action<Socket> Version(string version, bool reset = false)
+        public static Action<Socket> Version(string version)
         {
-            return Reply("200 OK", Encoding.ASCII.GetBytes(version), reset ? 0 : -1, reset);
+            return Reply("200 OK", Encoding.ASCII.GetBytes(version));
         }
 
         public static byte[] Zip()

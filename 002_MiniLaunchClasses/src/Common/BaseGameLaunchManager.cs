@@ -383,6 +383,8 @@ namespace MiniLaunch.Classes.Common
                 info.CreateNoWindow = true;
                 info.RedirectStandardOutput = true;
                 _gameProcess = Process.Start(info);
+                // The output is read and dropped, so a full pipe never blocks the game.
+                _gameProcess.BeginOutputReadLine();
             }
             catch (Exception e)
             {

@@ -170,10 +170,10 @@ namespace MiniLaunch.Classes.Common
                 string[] parameterArr = parameter.Split(new char[] { '&' });
                 foreach (var s in parameterArr)
                 {
-                    var arrParam = s.Split(new char[] { '=' });
+                    var arrParam = s.Split(new char[] { '=' }, 2);
                     if (arrParam.Count() > 1)
                     {
-                        parameteres.Add(arrParam[0], arrParam[1]);
+                        parameteres[arrParam[0]] = arrParam[1];
                     }
                 }
             }

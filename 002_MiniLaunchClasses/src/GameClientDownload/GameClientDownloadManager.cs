@@ -160,7 +160,7 @@ namespace MiniLaunch.Classes.GameClientDownload
                 (httpReq) => //done
                 {
                     Trace.WriteLine("StartDownload done: " + httpReq.Code + "\nResult: " + httpReq.Result);
-                    if (!httpReq.IsDone)
+                    if (httpReq.Code != HttpStatusCode.OK && httpReq.Code != HttpStatusCode.PartialContent)
                     {
                         _downloadCode = DownloadCode.DownloadFailed;
                         OnFailed("下载失败");

@@ -65,6 +65,19 @@ namespace MiniLaunch.Classes.Core.BaseLayeredForm
             _layeredObjects.Add(layeredObject);
         }
 
+        /// <summary>
+        /// WS_EX_LAYERED makes the window layered, which UpdateLayeredWindow needs to paint it.
+        /// </summary>
+        protected override CreateParams CreateParams
+        {
+            get
+            {
+                CreateParams cp = base.CreateParams;
+                cp.ExStyle |= 0x00080000;  // WS_EX_LAYERED
+                return cp;
+            }
+        }
+
         protected override void OnClosed(EventArgs e)
         {
             StopDrawing();
@@ -246,12 +259,14 @@ namespace MiniLaunch.Classes.Core.BaseLayeredForm
         }
 
         /// <summary>
-        /// Only the container is disposed here; OnClosed stops and disposes the timer.
+        /// The timer is stopped and disposed here too, for a form that is disposed without being
+        /// closed.
         /// </summary>
         protected override void Dispose( bool disposing )
 		{
 			if( disposing )
 			{
+				StopDrawing();
 				if(components != null)
 				{
 					components.Dispose();

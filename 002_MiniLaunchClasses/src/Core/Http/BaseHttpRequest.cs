@@ -78,7 +78,6 @@ namespace MiniLaunch.Classes.Core.Http
 				SendRequest_Override(_reqType, _url, _sendDatas, out code, out result);
 				_code = code;
 				_result = result;
-				_isDone = true;
 			}
 			catch (WebException e)
 			{
@@ -93,6 +92,11 @@ namespace MiniLaunch.Classes.Core.Http
 				Trace.TraceWarning("CommonHttpRequest Exception: " + e);
 
 			    _result = e.Message;
+			}
+			finally
+			{
+				// A failed request is done too, so it leaves the manager's progress list.
+				_isDone = true;
 			}
 		}
 

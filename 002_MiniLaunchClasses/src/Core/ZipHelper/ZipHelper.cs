@@ -87,9 +87,15 @@ namespace MiniLaunch.Classes.Core.ZipHelper
             {
                 zipStream.Password = password;
             }
-            result = ZipDirectory(folderToZip, zipStream, "");
-            zipStream.Finish();
-            zipStream.Close();
+            try
+            {
+                result = ZipDirectory(folderToZip, zipStream, "");
+            }
+            finally
+            {
+                zipStream.Finish();
+                zipStream.Close();
+            }
             return result;
         }
 
@@ -226,6 +232,7 @@ namespace MiniLaunch.Classes.Core.ZipHelper
                             continue;
                         }
 
+                        Directory.CreateDirectory(Path.GetDirectoryName(fileName));
                         fs = File.Create(fileName);
 
                         int size = 2048;
