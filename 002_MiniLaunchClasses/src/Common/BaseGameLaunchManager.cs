@@ -196,7 +196,7 @@ namespace MiniLaunch.Classes.Common
             switch (copyDataStruct.dwData)
             {
                 //发送游戏容器窗口的句柄给程序
-                case 1501:
+                case GameWinMsg.START_GAME:
                     {
                         //记录游戏进程窗口句柄
                         byte[] bytes = new byte[copyDataStruct.cbData];
@@ -221,7 +221,7 @@ namespace MiniLaunch.Classes.Common
                     }
                     break;
                 //游戏打开购买物品窗口
-                case 2001:
+                case GameWinMsg.OPEN_QQ_BUY_PROP:
                     {
                         byte[] bytes = new byte[copyDataStruct.cbData];
                         Marshal.Copy(copyDataStruct.lpData, bytes, 0, bytes.Length);
@@ -232,7 +232,7 @@ namespace MiniLaunch.Classes.Common
                     }
                     break;
                 //游戏设置窗口位置
-                case 3001:
+                case GameWinMsg.WINDOW_START_MOVE:
                     {
                         // 3001, 3002 and 3003 share one packed-coordinate payload and go to the
                         // shell form's start-move, move and end-move handlers; all three are
@@ -254,7 +254,7 @@ namespace MiniLaunch.Classes.Common
                     }
                     break;
                 //游戏设置窗口位置
-                case 3002:
+                case GameWinMsg.WINDOW_MOVE:
                     {
                         if (_gameShellForm != null)
                         {
@@ -268,7 +268,7 @@ namespace MiniLaunch.Classes.Common
                     }
                     break;
                 //游戏设置窗口位置
-                case 3003:
+                case GameWinMsg.WINDOW_END_MOVE:
                     {
                         if (_gameShellForm != null)
                         {
@@ -282,7 +282,7 @@ namespace MiniLaunch.Classes.Common
                     }
                     break;
                 //游戏窗口最大化
-                case 3004:
+                case GameWinMsg.WINDOW_MAXSIZE:
                     // 3004 to 3006 read no payload; they only switch the shell form's window state
                     // and are dropped while no shell form exists.
                     if (_gameShellForm != null)
@@ -291,21 +291,21 @@ namespace MiniLaunch.Classes.Common
                     }
                     break;
                 //游戏窗口最小化
-                case 3005:
+                case GameWinMsg.WINDOW_MINSIZE:
                     if (_gameShellForm != null)
                     {
                         _gameShellForm.WindowMinimized();
                     }
                     break;
                 //游戏窗口中化
-                case 3006:
+                case GameWinMsg.WINDOW_RESIZE:
                     if (_gameShellForm != null)
                     {
                         _gameShellForm.WindowNormal();
                     }
                     break;
                 //重连游戏服务器
-                case 10001:
+                case GameWinMsg.APP_REOPEN:
                     // 10001 is also the code a second launcher sends to this one from
                     // CheckApplicationProcess, with no payload.
                     if (_gameShellForm != null)
@@ -524,7 +524,7 @@ namespace MiniLaunch.Classes.Common
                                                 Win32.GetWindowText(hwnd, sb, 128);
                                                 if (sb.ToString().Equals(_wndProcForm.Text))
                                                 {
-                                                    Send_WM_COPYDATA(hwnd, 10001, null);
+                                                    Send_WM_COPYDATA(hwnd, GameWinMsg.APP_REOPEN, null);
                                                     return false;
                                                 }
                                             }
