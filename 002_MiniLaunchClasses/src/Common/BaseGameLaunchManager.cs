@@ -176,11 +176,9 @@ namespace MiniLaunch.Classes.Common
             // Only WM_COPYDATA is handled; other messages passed here are ignored.
             if (m.Msg == Win32.WM_COPYDATA)
             {
-                Win32.COPYDATASTRUCT copyDataStruct = new Win32.COPYDATASTRUCT();
-                Type t = copyDataStruct.GetType();
                 // GetLParam copies the sender's struct into a managed one, but lpData still points
                 // at sender memory that is valid only while this message is being handled.
-                copyDataStruct = (Win32.COPYDATASTRUCT)m.GetLParam(t);
+                Win32.COPYDATASTRUCT copyDataStruct = (Win32.COPYDATASTRUCT)m.GetLParam(typeof(Win32.COPYDATASTRUCT));
                 OnGameMsg(copyDataStruct);
             }
         }
@@ -206,8 +204,7 @@ namespace MiniLaunch.Classes.Common
                         string content = Encoding.UTF8.GetString(bytes);
                         int value;
                         int.TryParse(content, out value);
-                        IntPtr gameWindowHandle = new IntPtr(value);
-                        _gameWindowHandle = gameWindowHandle;
+                        _gameWindowHandle = new IntPtr(value);
                         //游戏界面
                         if (_gameShellForm != null)
                         {
@@ -513,7 +510,7 @@ namespace MiniLaunch.Classes.Common
                                     // enumeration.
                                     Win32.WindowEnumProc callback = (hwnd, lparam) =>
                                     {
-                                        Trace.WriteLine(@"hwnd: " + hwnd + @"; lparam: " + ((IntPtr)lparam).ToInt64());
+                                        Trace.WriteLine(@"hwnd: " + hwnd + @"; lparam: " + lparam.ToInt64());
                                         if (Win32.GetParent(hwnd) == IntPtr.Zero)
                                         {
                                             uint processId = 0;

@@ -104,7 +104,7 @@ namespace MiniLaunch.Classes.FormSource
             get
             {
                 CreateParams cp = base.CreateParams;
-                cp.ExStyle |= (int)0x00080000;  // WS_EX_LAYERED
+                cp.ExStyle |= 0x00080000;  // WS_EX_LAYERED
                 return cp;
             }
         }

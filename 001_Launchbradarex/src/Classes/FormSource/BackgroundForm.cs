@@ -70,10 +70,9 @@ namespace Launch_bradarex.Classes.FormSource
         {
             if (_bMouseDown)
             {
-                Point ptLoaction = e.Location;
                 // Offset of the cursor from the grab point; for example, a grab at (10,10) and a
                 // move to (15,12) give (5,2).
-                Size size = new Size(ptLoaction.X - _lastPoint.X, e.Location.Y - _lastPoint.Y);
+                Size size = new Size(e.Location.X - _lastPoint.X, e.Location.Y - _lastPoint.Y);
                 // This is the old grab point again, so after the window shifts by (5,2) the cursor
                 // is back at (10,10) relative to it.
                 _lastPoint = e.Location - size;

@@ -55,8 +55,7 @@ namespace Launch_bradarex.Classes.GameLaunch
 
         protected override void OnReachBuyProp(string content)
         {
-            var parDic = content;
-            OpenPayUrl(parDic);
+            OpenPayUrl(content);
         }
         #endregion
     }

@@ -30,7 +30,7 @@ namespace MiniLaunch.Classes.Core.BaseLayeredForm
         /// </summary>
         private byte _opacity = 255;
 
-        private System.Windows.Forms.Timer _timer = new System.Windows.Forms.Timer();
+        private System.Windows.Forms.Timer _timer;
 
         private System.ComponentModel.IContainer components = null;
         /// <summary>

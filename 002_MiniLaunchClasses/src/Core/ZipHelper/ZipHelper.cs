@@ -101,8 +101,7 @@ namespace MiniLaunch.Classes.Core.ZipHelper
 
         public static bool ZipDirectory(string folderToZip, string zipedFile)
         {
-            bool result = ZipDirectory(folderToZip, zipedFile, null);
-            return result;
+            return ZipDirectory(folderToZip, zipedFile, null);
         }
 
 
@@ -162,8 +161,7 @@ namespace MiniLaunch.Classes.Core.ZipHelper
 
         public static bool ZipFile(string fileToZip, string zipedFile)
         {
-            bool result = ZipFile(fileToZip, zipedFile, null);
-            return result;
+            return ZipFile(fileToZip, zipedFile, null);
         }
 
         public static bool Zip(string fileToZip, string zipedFile, string password)
@@ -179,8 +177,7 @@ namespace MiniLaunch.Classes.Core.ZipHelper
 
         public static bool Zip(string fileToZip, string zipedFile)
         {
-            bool result = Zip(fileToZip, zipedFile, null);
-            return result;
+            return Zip(fileToZip, zipedFile, null);
         }
 
         /// <summary>
@@ -279,8 +276,7 @@ namespace MiniLaunch.Classes.Core.ZipHelper
 
         public static bool UnZip(string fileToUnZip, string zipedFolder)
         {
-            bool result = UnZip(fileToUnZip, zipedFolder, null);
-            return result;
+            return UnZip(fileToUnZip, zipedFolder, null);
         }
 
 
