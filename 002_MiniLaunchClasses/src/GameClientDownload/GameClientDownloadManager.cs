@@ -47,8 +47,8 @@ namespace MiniLaunch.Classes.GameClientDownload
         {
             try
             {
-                string tempStoragePath = Utility.GetVersionFileSavePath();
-                File.Delete(tempStoragePath);
+                string versionPath = Utility.GetVersionFileSavePath();
+                File.Delete(versionPath);
                 Utility.DeleteDirectory(Utility.GetGameBinDir());
             }
             catch (Exception e)

@@ -38,11 +38,11 @@ namespace MiniLaunch.Classes.Core.Http
         /// </summary>
         /// <param name="sendType"></param>
         /// <param name="url"></param>
-        /// <param name="strPostData"></param>
+        /// <param name="sendDatas"></param>
         /// <param name="doneAction"></param>
-        public CommonHttpRequest SendCommonHttpRequest(HttpReqType sendType, string url, Dictionary<string, string> strPostData, Action<CommonHttpRequest> doneAction = null)
+        public CommonHttpRequest SendCommonHttpRequest(HttpReqType sendType, string url, Dictionary<string, string> sendDatas, Action<CommonHttpRequest> doneAction = null)
         {
-            var httpRequest = new CommonHttpRequest(sendType, url, strPostData, doneAction);
+            var httpRequest = new CommonHttpRequest(sendType, url, sendDatas, doneAction);
             Send(httpRequest);
             return httpRequest;
         }
@@ -52,14 +52,14 @@ namespace MiniLaunch.Classes.Core.Http
         /// </summary>
         /// <param name="sendType"></param>
         /// <param name="url"></param>
-        /// <param name="strPostData"></param>
+        /// <param name="sendDatas"></param>
         /// <param name="filePath"></param>
         /// <param name="doneAction"></param>
         /// <param name="progressAction"></param>
-        public DownloadHttpRequest SendDownloadHttpRequest(HttpReqType sendType, string url, Dictionary<string, string> strPostData, string filePath,
+        public DownloadHttpRequest SendDownloadHttpRequest(HttpReqType sendType, string url, Dictionary<string, string> sendDatas, string filePath,
             Action<DownloadHttpRequest> doneAction = null, Action<DownloadHttpRequest, float> progressAction = null)
         {
-            var httpRequest = new DownloadHttpRequest(sendType, url, strPostData, filePath, doneAction, progressAction);
+            var httpRequest = new DownloadHttpRequest(sendType, url, sendDatas, filePath, doneAction, progressAction);
             Send(httpRequest);
             return httpRequest;
         }
@@ -70,10 +70,10 @@ namespace MiniLaunch.Classes.Core.Http
         /// <param name="httpReq"></param>
         public void Send(IHttpReq httpReq)
         {
-            var processReq = httpReq as IProgress;
-            if (processReq != null)
+            var progressReq = httpReq as IProgress;
+            if (progressReq != null)
             {
-                _inProgressRequests.Add(processReq);
+                _inProgressRequests.Add(progressReq);
             }
 
             ThreadPool.QueueUserWorkItem(o =>
@@ -92,8 +92,8 @@ namespace MiniLaunch.Classes.Core.Http
             int i = 0;
             while (_inProgressRequests.Count > i)
             {
-                var processReq = _inProgressRequests[i];
-                if (processReq.Update())
+                var progressReq = _inProgressRequests[i];
+                if (progressReq.Update())
                 {
                     _inProgressRequests.RemoveAt(i);
                 }
