@@ -39,7 +39,7 @@ namespace Tests
             return new Point(form.Left + form.Width / 2, form.Top + form.Height / 2);
         }
 
-        [Fact] // L2
+        [Fact]
         public void LoginWindowIsFramedByTheBackgroundAndDraggedWithIt()
         {
             Ui.Run(() =>
@@ -84,7 +84,7 @@ namespace Tests
             return BitConverter.GetBytes((long)(uint)x | ((long)y << 32));
         }
 
-        [Fact] // L10
+        [Fact]
         public void GameMessagesHostAndSteerTheGameWindowAndOpenThePayment()
         {
             Ui.Run(() =>
@@ -135,7 +135,7 @@ namespace Tests
     {
         private const string Login = "login:uid=1&token=abc";
 
-        [Fact] // L1
+        [Fact]
         public void SecondLauncherHandsOverToTheFirstAndEnds()
         {
             using (var cdn = new Cdn())
@@ -153,7 +153,7 @@ namespace Tests
             }
         }
 
-        [Fact] // L3
+        [Fact]
         public void ClosingTheLoginWindowBeforeLoginEndsTheLauncher()
         {
             using (var cdn = new Cdn())
@@ -165,7 +165,7 @@ namespace Tests
             }
         }
 
-        [Fact] // L4, L5, L8, L9
+        [Fact]
         public void LoginDownloadsTheClientStartsTheGameAndEndsWithIt()
         {
             // The zip is cut after half and resumed with 206
@@ -198,7 +198,7 @@ namespace Tests
             }
         }
 
-        [Fact] // L6
+        [Fact]
         public void FailingCdnSwitchesToTheOtherAndThenAsksToRetry()
         {
             // The main CDN resets the zip's connection after half of it
@@ -222,7 +222,7 @@ namespace Tests
             }
         }
 
-        [Fact] // L7
+        [Fact]
         public void ClosingTheProgressWindowDuringTheDownloadEndsTheLauncher()
         {
             // After the main CDN fails, the other answers the version and holds the download open:
@@ -237,7 +237,7 @@ namespace Tests
             }
         }
 
-        [Fact] // L8
+        [Fact]
         public void GameThatFailsToStartClearsTheCacheAndOffersRetry()
         {
             using (var cdn = new Cdn())
@@ -254,7 +254,7 @@ namespace Tests
             }
         }
 
-        [Fact] // L11
+        [Fact]
         public void UnhandledExceptionIsLoggedShownAndEndsTheLauncher()
         {
             using (var cdn = new Cdn())

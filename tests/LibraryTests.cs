@@ -45,7 +45,7 @@ namespace Tests
             Assert.True(expected.A == 0 ? actual.A == 0 : near, "(" + x + ", " + y + "): " + actual);
         }
 
-        [Fact] // B1
+        [Fact]
         public void FormDrawsItsChildrenOnEveryTick()
         {
             Ui.Run(() =>
@@ -169,7 +169,7 @@ namespace Tests
             }
         }
 
-        [Fact] // B2
+        [Fact]
         public void TopButtonTakesThePressAndClicksOnlyWhenReleasedOverIt()
         {
             Ui.Run(() =>
@@ -217,7 +217,7 @@ namespace Tests
             });
         }
 
-        [Fact] // B3
+        [Fact]
         public void ProgressFormDrawsTheBarToTheProgressAndCallsBackWhenClosed()
         {
             Ui.Run(() =>
@@ -303,7 +303,7 @@ namespace Tests
             _listener.Close();
         }
 
-        [Fact] // B4
+        [Fact]
         public void GetAndPostSendEachParameterEncodedAndCallBackOnTheUiThread()
         {
             Serve(Reply(HttpStatusCode.OK, Encoding.UTF8.GetBytes("got it")), Reply(HttpStatusCode.OK, new byte[0]));
@@ -387,7 +387,7 @@ namespace Tests
             return folder;
         }
 
-        [Fact] // B5
+        [Fact]
         public void FoldersAndFilesZipAndUnzipWithAndWithoutPassword()
         {
             string game = Game();
@@ -435,7 +435,7 @@ namespace Tests
 
     public class UtilityTests
     {
-        [Fact] // B6
+        [Fact]
         public void SwitchingMovesBetweenTheTwoCdns()
         {
             Assert.False(Utility.IsSwitchDownloadUrl());
@@ -481,7 +481,7 @@ namespace Tests
 
     public class JsonTests
     {
-        [Fact] // B7
+        [Fact]
         public void ParseReadsJsonAndGivesItBackCompact()
         {
             Assert.Equal("{\"pay\":{\"url\":\"http://pay.example/\",\"items\":[1,2.5,true,null]}}",
@@ -515,7 +515,7 @@ namespace Tests
             }
         }
 
-        [Fact] // B8
+        [Fact]
         public void SubclassesOpenABrowserFindNoOtherLauncherAndPermitTheFirewall()
         {
             Ui.Run(() =>
@@ -538,7 +538,7 @@ namespace Tests
             Assert.Equal("advfirewall firewall add rule name=街篮高手 dir=in action=allow program=" + Utility.GetGameExePath() + " enable=yes", rules[1]);
         }
 
-        [Fact] // B9
+        [Fact]
         public void EachTypeHasOneSharedInstance()
         {
             Assert.Same(BaseSingleton<List<int>>.Instance, BaseSingleton<List<int>>.Instance);
